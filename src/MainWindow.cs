@@ -145,7 +145,7 @@ namespace m36_check
 
                     // By this point the process has exited, so the read task is finishing and
                     // Result does not wait on a live process.
-                    return outputTask.Result ?? string.Empty;
+                    return outputTask.Result;
                 }
             }
             catch
@@ -197,7 +197,7 @@ namespace m36_check
             }
 
             // Get Build ID
-            string buildOutput = (RunAdbCmd(new[] { "shell", "getprop", "ro.build.display.id" }) ?? string.Empty).Trim();
+            string buildOutput = RunAdbCmd(new[] { "shell", "getprop", "ro.build.display.id" }).Trim();
             if (string.IsNullOrEmpty(buildOutput))
             {
                 return ("שגיאה", "המכשיר מחובר אך לא ניתן\nלקרוא נתוני מערכת");
